@@ -472,6 +472,7 @@ namespace AutoUpdate
 
                 if (updated)
                 {
+                    File.WriteAllText(originalPath, originalObj.ToString());
                     updateResult.CpoiedFiles.Add($"{JsonFile}✅ تم تحديث original.json بالخصائص الجديدة.");
 
                 }
