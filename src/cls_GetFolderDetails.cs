@@ -124,9 +124,9 @@ namespace AutoUpdate
 
 
                 var sourcefolderRelativePaths = Directory
-               .GetDirectories(SetupFilePath_Extracted, "*", SearchOption.AllDirectories)
+               .GetDirectories(exeDirectory, "*", SearchOption.AllDirectories)
                .Where(d => !excludedNames.Any(ex => d.Split(Path.DirectorySeparatorChar).Contains(ex, StringComparer.OrdinalIgnoreCase)))
-               .Select(d => d.Replace(SetupFilePath_Extracted, "").TrimStart(Path.DirectorySeparatorChar))
+               .Select(d => d.Replace(exeDirectory, "").TrimStart(Path.DirectorySeparatorChar))
                .ToHashSet();
 
 
@@ -146,7 +146,7 @@ namespace AutoUpdate
                         var fullTargetFolderPath = Path.Combine(targetPath, relativeTargetFolder);
                         try
                         {
-                            if (!Directory.Exists(fullTargetFolderPath))
+                            if (Directory.Exists(fullTargetFolderPath))
                             {
                                 updateResult.ExtraFiles.Add(fullTargetFolderPath);
 
@@ -391,6 +391,7 @@ namespace AutoUpdate
             {
                 updateResult.AddError(ex, $"uploadFile: {FilePAth} to {FileName}");
                 _Logger.Error(ex, $"Error while uploading response file: {FilePAth} to {FileName}");
+                throw;
             }
         }
         private static Cls_Config ReadConfig()

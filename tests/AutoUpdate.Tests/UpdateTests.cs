@@ -57,11 +57,12 @@ namespace AutoUpdate.Tests
         }
 
         // An installed copy, Config.json naming it in a work folder, LastVersion on the server; then stubs/run from that folder.
-        (string work, string inst) Update(bool offerRar = true, bool installedConfig = true)
+        (string work, string inst) Update(bool offerRar = true, bool installedConfig = true, bool responseBlocked = false)
         {
             var updates = Path.Combine(ftp.Root, "Updates");
             if (Directory.Exists(updates)) Directory.Delete(updates, true);
             var lastVersion = Directory.CreateDirectory(Path.Combine(updates, "Acme", "LastVersion")).FullName;
+            if (responseBlocked) File.WriteAllText(Path.Combine(updates, "Acme", "UpdatesResponse"), "a file, not a folder");
             if (offerRar) File.Copy(Path.Combine(AppContext.BaseDirectory, "Data", "update.rar"), Path.Combine(lastVersion, "update.rar"));
 
             var folder = Path.Combine(ftp.Base, Guid.NewGuid().ToString("N"));
@@ -69,6 +70,7 @@ namespace AutoUpdate.Tests
             var inst = Directory.CreateDirectory(Path.Combine(folder, "inst", "lib")).Parent.FullName;
             File.WriteAllText(Path.Combine(inst, "lib", "core.dll"), "core 1");
             File.WriteAllText(Path.Combine(inst, "old.dll"), "old");
+            Directory.CreateDirectory(Path.Combine(inst, "oldlib"));
             if (installedConfig) File.WriteAllText(Path.Combine(inst, "Config.json"), "{\"Port\": 6000}");
             File.WriteAllText(Path.Combine(inst, "appsettings.json"), "{\"Version\": 1}");
             File.WriteAllText(Path.Combine(work, "Config.json"), new JObject { ["targetPath"] = inst }.ToString());
@@ -97,7 +99,7 @@ namespace AutoUpdate.Tests
             Assert.True(File.Exists(Path.Combine(inst, "started.txt")));
             var report = Report();
             Assert.Contains("lib/core.dll", report["CpoiedFiles"].Values<string>());
-            Assert.Equal(new[] { "old.dll" }, report["ExtraFiles"].Values<string>());
+            Assert.Equal(new[] { "old.dll", Path.Combine(inst, "oldlib") }, report["ExtraFiles"].Values<string>());
             Assert.DoesNotContain(Directory.GetFileSystemEntries(work, "*", SearchOption.AllDirectories),
                 e => e.EndsWith(".rar") || e.Contains("Fenvanex_"));
         }
@@ -111,6 +113,15 @@ namespace AutoUpdate.Tests
             Assert.Equal("{\"Port\": 6000}", File.ReadAllText(Path.Combine(inst, "Config.json")));
             Assert.False(File.Exists(Path.Combine(inst, "App.exe")));
             Assert.Empty(Report()["Errors"]);
+        }
+
+        [Fact]
+        public void ReportThatCannotBeUploadedIsKept()
+        {
+            var (work, _) = Update(offerRar: false, responseBlocked: true);
+
+            var kept = Directory.GetFiles(Path.Combine(work, "Files"), "UpdateResult_*.json").Single();
+            Assert.Equal(Environment.MachineName, (string)JObject.Parse(File.ReadAllText(kept))["DeviceName"]);
         }
 
         [Fact]
