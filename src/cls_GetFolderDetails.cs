@@ -59,7 +59,7 @@ namespace AutoUpdate
                 _Logger.Error(ex, "Error reading UpdConfig.ini");
             }
         }
-        public static FtpConfig GetFtpCongig()
+        public static FtpConfig GetFtpConfig()
         {
             return new FtpConfig
             {
@@ -322,7 +322,7 @@ namespace AutoUpdate
                 ReadConfig();
 
                 FtpStatus status = FtpStatus.Skipped;
-                using (var ftpClient = new FtpClient(ftpUrl, username, password, 21, GetFtpCongig()))
+                using (var ftpClient = new FtpClient(ftpUrl, username, password, 21, GetFtpConfig()))
                 {
                     ftpClient.Config.ConnectTimeout = 30000; // 30 seconds connect timeout
                     ftpClient.Config.ReadTimeout = 30000;    // 30 seconds read timeout
@@ -367,7 +367,7 @@ namespace AutoUpdate
 
                 string UploadURI = $"/Updates/{companyName}/UpdatesResponse/";
 
-                using (var ftpClient = new FtpClient(ftpUrl, username, password, 21, GetFtpCongig()))
+                using (var ftpClient = new FtpClient(ftpUrl, username, password, 21, GetFtpConfig()))
                 {
                     ftpClient.Config.ConnectTimeout = 30000; // 30 seconds connect timeout
                     ftpClient.Config.ReadTimeout = 30000;    // 30 seconds read timeout
