@@ -49,10 +49,10 @@ namespace AutoUpdate
                 companyName = lines.FirstOrDefault(l => l.StartsWith("CompanyName="))?.Split('=')[1];
 
 
-                AESEncryption aES = new AESEncryption("REPLACE_WITH_32_CHAR_SECRET_KEY!");
-                 ftpUrl = aES.Decryption(ftpUrlLine);
-                 username = aES.Decryption(usernameLine);
-                 password = aES.Decryption(passwordLine);
+                AESEncryption aes = new AESEncryption("REPLACE_WITH_32_CHAR_SECRET_KEY!");
+                 ftpUrl = aes.Decryption(ftpUrlLine);
+                 username = aes.Decryption(usernameLine);
+                 password = aes.Decryption(passwordLine);
             }
             catch (Exception ex)
             {
@@ -300,18 +300,18 @@ namespace AutoUpdate
             if (!Directory.Exists(@"./Files"))
                 Directory.CreateDirectory(@"./Files");
 
-            var FileLocalPAth = @"./Files/" + FileName;
+            var FileLocalPath = @"./Files/" + FileName;
 
             try
             {
-                File.WriteAllText(FileLocalPAth, jsonString);
-                UploadResponseFile(FileLocalPAth, FileName);
-                File.Delete(FileLocalPAth);
+                File.WriteAllText(FileLocalPath, jsonString);
+                UploadResponseFile(FileLocalPath, FileName);
+                File.Delete(FileLocalPath);
 
             }
             catch (Exception ex)
             {
-                _Logger.Error(ex, $"Error while sending result file: {FileLocalPAth}");
+                _Logger.Error(ex, $"Error while sending result file: {FileLocalPath}");
             }
         }
         public static bool DownloadRar()
@@ -337,13 +337,13 @@ namespace AutoUpdate
                     {
                         if (item.Type == FtpObjectType.File && item.FullName.EndsWith(".rar", StringComparison.OrdinalIgnoreCase))
                         {
-                            var file_fpath = item.FullName;
-                            var filename = Path.GetFileName(file_fpath);
-                            var downlodpath = Path.Combine(tempPath, filename);
-                             SetupFilePath_Rar = downlodpath;
+                            var remoteFilePath = item.FullName;
+                            var filename = Path.GetFileName(remoteFilePath);
+                            var downloadPath = Path.Combine(tempPath, filename);
+                             SetupFilePath_Rar = downloadPath;
 
                             // Download the file to the specified local path
-                            status = ftpClient.DownloadFile(downlodpath, file_fpath);
+                            status = ftpClient.DownloadFile(downloadPath, remoteFilePath);
                         }
                     }
                     ftpClient.Disconnect();
@@ -358,7 +358,7 @@ namespace AutoUpdate
                 return false;
             }
         }
-        static void UploadResponseFile(string FilePAth, string FileName)
+        static void UploadResponseFile(string FilePath, string FileName)
         {
             try
             {
@@ -383,14 +383,14 @@ namespace AutoUpdate
                     }
 
                     // رفع الملف
-                    ftpClient.UploadFile(FilePAth, UploadURI + "/" + FileName, FtpRemoteExists.Overwrite);
+                    ftpClient.UploadFile(FilePath, UploadURI + "/" + FileName, FtpRemoteExists.Overwrite);
                     ftpClient.Disconnect();
                 }
             }
             catch (Exception ex)
             {
-                updateResult.AddError(ex, $"uploadFile: {FilePAth} to {FileName}");
-                _Logger.Error(ex, $"Error while uploading response file: {FilePAth} to {FileName}");
+                updateResult.AddError(ex, $"uploadFile: {FilePath} to {FileName}");
+                _Logger.Error(ex, $"Error while uploading response file: {FilePath} to {FileName}");
                 throw;
             }
         }
